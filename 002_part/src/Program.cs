@@ -40,12 +40,12 @@ sealed class Program
                 continue;
             }
 
-            // A missing or non-string "type" falls into the default case; a non-string value
-            // throws in GetString and is reported as COMMAND_FAILED.
-            var type = document.TryGetProperty("type", out var typeElement) ? typeElement.GetString() : null;
-
             try
             {
+                // A missing or non-string "type" falls into the default case; a non-string value
+                // throws in GetString and is reported as COMMAND_FAILED.
+                var type = document.TryGetProperty("type", out var typeElement) ? typeElement.GetString() : null;
+
                 switch (type)
                 {
                     case "scan":
