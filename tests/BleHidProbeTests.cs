@@ -7,14 +7,6 @@ public class BleHidProbeTests
 
     static string? Text(JsonElement element, string property) => element.GetProperty(property).GetString();
 
-    static ProbeProcess Started(params (string Name, string Value)[] settings)
-    {
-        var probe = new ProbeProcess("ble-hid-probe", settings);
-        probe.Send("""{"type":"start"}""");
-        probe.NextOf("ready");
-        return probe;
-    }
-
     [Fact]
     public void CommandLoopSkipsBlankLinesReportsBadCommandsAndEndsWithItsInput()
     {
@@ -117,10 +109,10 @@ public class BleHidProbeTests
     }
 
     [Fact]
-    public void ReportsAreNotifiedToSubscribersOnlyOnceStarted()
+    public void ReportsAreStoredAndNotifiedToSubscribersOnlyOnceStarted()
     {
         using var probe = new ProbeProcess("ble-hid-probe", ("BLE_STUB_CENTRAL", "1"));
-        probe.Send(KeyboardReport);
+        probe.Send("""{"type":"keyboard","report":"AAAFAAAAAAA="}""");
         Assert.Equal("NOT_STARTED", Text(probe.NextOf("error"), "code"));
         probe.Send("""{"type":"start"}""");
         probe.NextOf("ready");
@@ -131,23 +123,29 @@ public class BleHidProbeTests
             var sent = probe.NextOf("sent");
             Assert.Equal((1, true), (sent.GetProperty("subscribers").GetInt32(), sent.GetProperty("delivered").GetBoolean()));
         }
-        probe.Send("""{"type":"mouse"}""", """{"type":"consumer","report":"not base64"}""", """{"type":"status"}""", """{"type":"shutdown"}""");
+        probe.Send("""{"type":"mouse"}""", """{"type":"consumer","report":"not base64"}""", """{"type":"status"}""");
         Assert.Equal("COMMAND_FAILED", Text(probe.NextOf("error"), "code"));
         Assert.Equal("COMMAND_FAILED", Text(probe.NextOf("error"), "code"));
         Assert.Equal(1, probe.NextOf("status").GetProperty("keyboardSubscribers").GetInt32());
+
+        // Starting again lets the host connect again and read what the last good reports stored.
+        probe.Send("""{"type":"stop"}""", """{"type":"start"}""", """{"type":"shutdown"}""");
         probe.NextOf("bye");
         Assert.Equal(0, probe.ExitCode());
         Assert.Contains("central: notification Keyboard input: 00 00 04 00 00 00 00 00", probe.ErrorOutput);
-        Assert.Contains("central: notification Mouse input: 01 0A 00 F6 FF 00", probe.ErrorOutput);
         Assert.Contains("central: notification Consumer input: E9 00", probe.ErrorOutput);
+        Assert.Contains("central: read Keyboard input: 00 00 04 00 00 00 00 00", probe.ErrorOutput);
+        Assert.Contains("central: read Mouse input: 01 0A 00 F6 FF 00", probe.ErrorOutput);
+        Assert.Contains("central: read Consumer input: E9 00", probe.ErrorOutput);
     }
 
     [Fact]
     public void StopEndsThePeripheralAndShutdownEndsTheProcess()
     {
-        using var probe = Started();
-        probe.Send("""{"type":"stop"}""", KeyboardReport, """{"type":"status"}""", """{"type":"shutdown"}""");
+        using var probe = new ProbeProcess("ble-hid-probe");
+        probe.Send("""{"type":"start"}""", """{"type":"stop"}""", KeyboardReport, """{"type":"status"}""", """{"type":"shutdown"}""");
 
+        probe.NextOf("ready");
         Assert.Equal("Stopped", Text(probe.NextOf("advertising"), "status"));
         Assert.Equal("stopped", Text(probe.Next(), "type"));
         Assert.Equal("NOT_STARTED", Text(probe.NextOf("error"), "code"));

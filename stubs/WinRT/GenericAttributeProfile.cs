@@ -9,7 +9,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile;
 [Flags]
 public enum GattCharacteristicProperties
 {
-    None = 0,
     Read = 2,
     WriteWithoutResponse = 4,
     Write = 8,
