@@ -143,12 +143,16 @@ public class BleHidProbeTests
     public void StopEndsThePeripheralAndShutdownEndsTheProcess()
     {
         using var probe = new ProbeProcess("ble-hid-probe");
-        probe.Send("""{"type":"start"}""", """{"type":"stop"}""", KeyboardReport, """{"type":"status"}""", """{"type":"shutdown"}""");
+        probe.Send("""{"type":"start"}""", """{"type":"stop"}""");
 
         probe.NextOf("ready");
         Assert.Equal("Stopped", Text(probe.NextOf("advertising"), "status"));
         Assert.Equal("stopped", Text(probe.Next(), "type"));
-        Assert.Equal("NOT_STARTED", Text(probe.NextOf("error"), "code"));
+        // Past the two seconds of the status loop, which stop ends, so the next event answers the
+        // next command.
+        Thread.Sleep(2500);
+        probe.Send(KeyboardReport, """{"type":"status"}""", """{"type":"shutdown"}""");
+        Assert.Equal("NOT_STARTED", Text(probe.Next(), "code"));
         Assert.Equal("created", Text(probe.NextOf("status"), "advertisement"));
         Assert.Equal("stopped", Text(probe.NextOf("stopped"), "type"));
         Assert.Equal("bye", Text(probe.Next(), "type"));

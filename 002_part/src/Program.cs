@@ -294,6 +294,7 @@ sealed class Program
     static GattServiceProvider? provider;
     static GattServiceProvider? batteryProvider;
     static GattLocalCharacteristic? consumerInput;
+    static CancellationTokenSource? statusLoop;
 
     static async Task<bool> StartAsync()
     {
@@ -403,12 +404,15 @@ sealed class Program
 
         Emit(new { type = "ready", device = Environment.MachineName });
 
-        // Periodic diagnostic so logs show whether a host ever subscribed.
+        // Periodic diagnostic so logs show whether a host ever subscribed. A later start or Stop
+        // cancels this loop, so only one runs and none reports after stopping.
+        statusLoop?.Cancel();
+        var running = (statusLoop = new CancellationTokenSource()).Token;
         _ = Task.Run(async () =>
         {
             while (true)
             {
-                await Task.Delay(2000);
+                await Task.Delay(2000, running);
                 try
                 {
                     Emit(new
@@ -429,6 +433,7 @@ sealed class Program
 
     static void Stop()
     {
+        statusLoop?.Cancel();
         // Clearing the fields makes Send report NOT_STARTED on later commands, and makes status
         // report zero subscribers.
         if (provider is not null)
